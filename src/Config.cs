@@ -21,8 +21,16 @@ internal static class Config
     public const string LauncherVersion = "1.1.0";
     public const int StatusRefreshSeconds = 30;
 
-    public static string InstallDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Primeval");
+    /// <summary>
+    /// Setup records the folder the user chose in InstallDirFile, so the installed launcher, its update
+    /// and the client all follow that folder; without a record they stay in the default one.
+    /// </summary>
+    public static string InstallDir => File.Exists(InstallDirFile)
+        ? File.ReadAllText(InstallDirFile)
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Primeval");
+
+    public static string InstallDirFile => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Primeval", "install_dir.txt");
 
     /// <summary>
     /// IsInstalled compares the running process path with this path to choose between setup and the

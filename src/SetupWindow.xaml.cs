@@ -152,6 +152,10 @@ namespace PrimevalLauncher
                     });
                 });
                 Log("Arquivo copiado.");
+                // The installed launcher reads its folder back from this record, wherever the user
+                // put it.
+                Directory.CreateDirectory(Path.GetDirectoryName(Config.InstallDirFile)!);
+                File.WriteAllText(Config.InstallDirFile, Path.GetFullPath(_installDir));
 
                 // Dispatcher.Invoke reads the checkbox state on the UI thread whichever thread
                 // this continuation runs on.

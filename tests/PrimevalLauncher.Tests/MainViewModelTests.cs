@@ -109,6 +109,19 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task ClientUpdate_GoesToTheFolderChosenInSetup()
+    {
+        var chosen = Path.Combine(_root, "Jogos", "Primeval");
+        Write(Config.InstallDirFile, chosen);
+        Host("client/files/init.lua", "init");
+
+        await NewViewModel().InitializeAsync();
+
+        Assert.Equal(Path.Combine(chosen, "PrimevalLauncher.exe"), Config.InstalledExe);
+        Assert.Equal("init", File.ReadAllText(Path.Combine(chosen, "init.lua")));
+    }
+
+    [Fact]
     public async Task InitializeAsync_LetsHostErrorsReachTheCaller()
     {
         File.Delete(Path.Combine(HostDir, "client", "news.json"));
