@@ -25,12 +25,12 @@ internal static class Config
     /// Setup records the folder the user chose in InstallDirFile, so the installed launcher, its update
     /// and the client all follow that folder; without a record they stay in the default one.
     /// </summary>
-    public static string InstallDir => File.Exists(InstallDirFile)
-        ? File.ReadAllText(InstallDirFile)
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Primeval");
+    public static string InstallDir => File.Exists(InstallDirFile) ? File.ReadAllText(InstallDirFile) : DefaultInstallDir;
 
-    public static string InstallDirFile => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Primeval", "install_dir.txt");
+    public static string InstallDirFile => Path.Combine(DefaultInstallDir, "install_dir.txt");
+
+    private static string DefaultInstallDir => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Primeval");
 
     /// <summary>
     /// IsInstalled compares the running process path with this path to choose between setup and the
