@@ -30,8 +30,8 @@ public partial class MainWindow : Window
 
             // The fixed name makes each launch overwrite the same temp file instead of leaving a
             // new copy.
-            var tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "PrimevalLauncher_splash.mp4");
-            using (var fs = System.IO.File.Create(tempPath))
+            var tempPath = Path.Combine(Path.GetTempPath(), "PrimevalLauncher_splash.mp4");
+            using (var fs = File.Create(tempPath))
                 resource.Stream.CopyTo(fs);
 
             SplashVideo.Source = new Uri(tempPath, UriKind.Absolute);
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         SplashVideo.Play();
     }
 
-    private void SplashVideo_MediaFailed(object sender, System.Windows.ExceptionRoutedEventArgs e)
+    private void SplashVideo_MediaFailed(object sender, ExceptionRoutedEventArgs e)
     {
         SplashVideo.Visibility = Visibility.Collapsed;
     }
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
 
     private void LoadLogo()
     {
-        var logoPath = System.IO.Path.Combine(AppContext.BaseDirectory, "logo.png");
+        var logoPath = Path.Combine(AppContext.BaseDirectory, "logo.png");
         // Without logo.png, the "Primeval" text stays visible as the fallback.
         if (!File.Exists(logoPath)) return;
         try
