@@ -35,7 +35,7 @@ namespace PrimevalLauncher
             BtnBack.Visibility   = (page == 1)       ? Visibility.Visible : Visibility.Collapsed;
             BtnCancel.Visibility = (page < 3)        ? Visibility.Visible : Visibility.Collapsed;
             // Next stays disabled on page 2. Only the failure path re-enables it.
-            BtnNext.IsEnabled    = !(page == 2);
+            BtnNext.IsEnabled    = page != 2;
             BtnNext.Content      = page switch {
                 1 => "  Instalar  ",
                 3 => "  Concluir  ",
